@@ -122,11 +122,26 @@ public class JobTests
         string output = GameRun.Run(game =>
         {
             var older = Directory.CreateDirectory(Path.Combine(game, "Mods", "Older", "Assemblies")).FullName;
-            var builder = new PersistedAssemblyBuilder(new AssemblyName("AshRuLocalizer"), typeof(object).Assembly);
-            builder.DefineDynamicModule("AshRuLocalizer").DefineType("Marker").CreateType();
-            builder.Save(Path.Combine(older, "AshRuLocalizer.dll"));
+            WriteEmptyAssembly(Path.Combine(older, "AshRuLocalizer.dll"), new AssemblyName("AshRuLocalizer"));
         }, "ru");
         Assert.Contains("an older copy of this mod (AshRuLocalizer", output);
         Assert.DoesNotContain("initialised", output);
+    }
+
+    [Fact]
+    public void FailureInsideStartIsReported()
+    {
+        // A 0Harmony without Harmony's types: Ensure loads it, Start cannot resolve HarmonyLib.Harmony.
+        string output = GameRun.Run(game => WriteEmptyAssembly(Path.Combine(GameRun.ModDir(game), "Assemblies", "0Harmony.dll"),
+            typeof(HarmonyLib.Harmony).Assembly.GetName()), "en");
+        Assert.Contains("[Languages Mod] could not start: System.TypeLoadException", output);
+        Assert.DoesNotContain("initialised", output);
+    }
+
+    private static void WriteEmptyAssembly(string path, AssemblyName name)
+    {
+        var builder = new PersistedAssemblyBuilder(name, typeof(object).Assembly);
+        builder.DefineDynamicModule(name.Name!).DefineType("Marker").CreateType();
+        builder.Save(path);
     }
 }

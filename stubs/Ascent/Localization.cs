@@ -6,7 +6,6 @@ namespace Ascent.Engine
 {
     public sealed class LocalizationLanguage(string id, string dataXml)
     {
-        public string Id { get; } = id;
         internal string DataXml { get; } = dataXml;
         public string DisplayName { get; set; } = id;
     }

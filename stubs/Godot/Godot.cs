@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace Godot
 {
-    public enum Error : long { Ok = 0, Failed = 1, FileNotFound = 7, FileUnrecognized = 15 }
+    public enum Error : long { Ok = 0, FileNotFound = 7, FileUnrecognized = 15 }
 
     public enum Key : long { None = 0 }
 
@@ -22,9 +22,8 @@ namespace Godot
         public override readonly string ToString() => $"({X}, {Y})";
     }
 
-    public struct Rect2(Vector2 position, Vector2 size)
+    public struct Rect2(Vector2 size)
     {
-        public Vector2 Position { get; set; } = position;
         public Vector2 Size { get; set; } = size;
     }
 
@@ -110,7 +109,7 @@ namespace Godot
     public class Viewport : Node
     {
         // No screen here: the visible rect is Godot's default window size.
-        public Rect2 GetVisibleRect() => new(new Vector2(0, 0), new Vector2(1152, 648));
+        public Rect2 GetVisibleRect() => new(new Vector2(1152, 648));
     }
 
     public class Window : Viewport { }
@@ -135,8 +134,8 @@ namespace Godot
     public class Control : CanvasItem
     {
         public enum LayoutPreset : long { TopLeft = 0, TopRight = 1 }
-        public enum LayoutPresetMode : long { Minsize = 0, KeepSize = 3 }
-        public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
+        public enum LayoutPresetMode : long { Minsize = 0 }
+        public enum GrowDirection : long { Begin = 0, End = 1 }
 
         private string _tooltipText = "";
 
@@ -297,7 +296,7 @@ namespace Godot
     {
         private static Theme? _projectTheme;
 
-        public static Font FallbackFont { get; set; } = new FontFile();
+        public static Font FallbackFont { get; } = new FontFile();
         public static Theme? GetProjectTheme() => _projectTheme;
 
         // Stand-in only: the engine reads the project theme from the project settings.
@@ -314,7 +313,6 @@ namespace Godot.Collections
         public Array() => _items = new();
         public Array(IEnumerable<T> items) => _items = new(items);
 
-        public int Count => _items.Count;
         public void Add(T item) => _items.Add(item);
         public bool Contains(T item) => _items.Contains(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
