@@ -40,7 +40,6 @@ namespace Godot
         private readonly string _value = value ?? "";
         public static implicit operator NodePath(string from) => new(from);
         public static implicit operator string(NodePath from) => from._value;
-        public override string ToString() => _value;
     }
 
     public class GodotObject
@@ -128,12 +127,12 @@ namespace Godot
 
     public class CanvasItem : Node
     {
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; } = true;
     }
 
     public class Control : CanvasItem
     {
-        public enum LayoutPreset : long { TopLeft = 0, TopRight = 1 }
+        public enum LayoutPreset : long { TopRight = 1 }
         public enum LayoutPresetMode : long { Minsize = 0 }
         public enum GrowDirection : long { Begin = 0, End = 1 }
 
@@ -159,14 +158,14 @@ namespace Godot
         public Vector2 GetCombinedMinimumSize() =>
             MeasuredText is { } text ? new Vector2(8 * text.Length + 16, 24) : new Vector2(0, 0);
 
-        // Only the top corners: anchors on that side, offsets margin px in from the parent's corner.
+        // Only TopRight, the preset the mod uses: anchors on the right, margin px in from the
+        // parent's top-right corner.
         public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
         {
-            bool right = preset == LayoutPreset.TopRight;
-            AnchorLeft = AnchorRight = right ? 1 : 0;
+            AnchorLeft = AnchorRight = 1;
             if (resizeMode == LayoutPresetMode.Minsize) Size = GetCombinedMinimumSize();
             float parentWidth = GetParent() is Control parent ? parent.Size.X : GetViewport()?.GetVisibleRect().Size.X ?? 0;
-            Position = new Vector2(right ? parentWidth - margin - Size.X : margin, margin);
+            Position = new Vector2(parentWidth - margin - Size.X, margin);
         }
     }
 
