@@ -3,7 +3,6 @@ using RenriMex.NativeKit;
 using Ascent.UI;
 using Godot;
 using HarmonyLib;
-using AscentLocalizer = Ascent.Engine.Localization;
 
 namespace AshRuLocalizer;
 

@@ -1,5 +1,4 @@
 using System.Reflection;
-using AscentLocalizer = Ascent.Engine.Localization;
 
 namespace AshRuLocalizer;
 

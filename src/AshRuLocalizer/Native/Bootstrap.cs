@@ -1,6 +1,5 @@
 using System;
 using Dec;
-using H = HarmonyLib.AccessTools;
 
 namespace AshRuLocalizer.Native
 {

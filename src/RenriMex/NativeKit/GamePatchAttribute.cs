@@ -1,6 +1,3 @@
-using System.Reflection.Emit;
-using AscentLocalizer = Ascent.Engine.Localization;
-
 namespace RenriMex.NativeKit;
 
 /// <summary>
