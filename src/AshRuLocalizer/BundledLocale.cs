@@ -32,11 +32,11 @@ internal static class BundledLocale
             // an existing translation of the key also maps to the pack's value
             foreach (var kv in merge)
             {
-                // This lookup must run before line 236 overwrites the key. Example:
+                // This lookup must run before the line below overwrites the key. Example:
                 // k2l["Btn_Quit"]="Quit" and the pack gives "Leave", so both "Quit" and "Btn_Quit"
                 // map to "Leave".
-                if (k2l.TryGetValue(kv.Key, out var baseS) && !string.IsNullOrEmpty(baseS))
-                    k2l[baseS.Trim()] = kv.Value;
+                if (k2l.TryGetValue(kv.Key, out var existing) && !string.IsNullOrEmpty(existing))
+                    k2l[existing.Trim()] = kv.Value;
 
                 k2l[kv.Key] = kv.Value;                    // the pack's own string WINS
             }

@@ -48,11 +48,11 @@ internal static class LanguageMenuPatch
             if (parent is null) return;
             // Only builds when "Language Select" is gone; a dropdown that is
             // queued for deletion gets renamed so the fresh instance takes the name.
-            var existing0 = parent.GetNodeOrNull("Language Select");
-            if (existing0 is not null)
+            var existing = parent.GetNodeOrNull("Language Select");
+            if (existing is not null)
             {
-                if (!existing0.IsQueuedForDeletion()) return;
-                existing0.Name = "Language Select (freeing)";
+                if (!existing.IsQueuedForDeletion()) return;
+                existing.Name = "Language Select (freeing)";
             }
             // The target is null, which only works while MakeLanguageMenu is static.
             MakeLangMenu.Invoke(null, [parent]);

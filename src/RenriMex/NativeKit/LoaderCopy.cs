@@ -10,16 +10,16 @@ using System.Reflection;
 internal sealed class LoaderCopy
 {
     private readonly object _harmony;
-    private readonly Type _method;
+    private readonly Type _methodType;
     private readonly MethodInfo _patch;
-    private LoaderCopy(object harmony, Type method, MethodInfo patch)
-    { _harmony = harmony; _method = method; _patch = patch; }
+    private LoaderCopy(object harmony, Type methodType, MethodInfo patch)
+    { _harmony = harmony; _methodType = methodType; _patch = patch; }
 
     internal static LoaderCopy? TryCreate(string id)
     {
         try
         {
-            System.Reflection.Assembly? own = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "AshHarmony");
+            Assembly? own = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "AshHarmony");
             Type? harmonyType = own?.GetType("HarmonyLib.Harmony");
             Type? methodType = own?.GetType("HarmonyLib.HarmonyMethod");
             // Null when that assembly is not loaded, lacks either type, or is the same Harmony
@@ -40,7 +40,7 @@ internal sealed class LoaderCopy
         args[0] = original;
         // methods needs at least four entries. Each non-null one is wrapped in that assembly's
         // HarmonyMethod and fills the slot after the original, in order.
-        for (var i = 0; i < 4; i++) args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_method, methods[i]!);
+        for (var i = 0; i < 4; i++) args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_methodType, methods[i]!);
         try { _patch.Invoke(_harmony, args); }
         catch (TargetInvocationException ex) { throw ex.InnerException ?? ex; }
     }
@@ -51,14 +51,14 @@ internal sealed class LoaderCopy
     {
         if (m is null) return false;
         var own = typeof(HarmonyLib.Harmony).Assembly;
-        bool Ap(Type? t)
+        bool FromOwn(Type? t)
         {
             if (t is null) return false;
-            if (t.HasElementType) return Ap(t.GetElementType());
-            if (t.IsGenericType && t.GetGenericArguments().Any(Ap)) return true;
+            if (t.HasElementType) return FromOwn(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericArguments().Any(FromOwn)) return true;
             return t.Assembly == own;
         }
         // Only the signature is inspected, never the method body.
-        return Ap(m.ReturnType) || m.GetParameters().Any(p => Ap(p.ParameterType));
+        return FromOwn(m.ReturnType) || m.GetParameters().Any(p => FromOwn(p.ParameterType));
     }
 }
