@@ -13,10 +13,10 @@ namespace AshRuLocalizer.Native
             {
                 // Start runs only when Ensure returns true; on false the localizer is not started
                 // and no patches are applied.
-                if (RenriMex.NativeKit.HarmonyHome.Ensure("Languages Mod", "ashlanguagesmod.log"))
+                if (RenriMex.NativeKit.HarmonyHome.Ensure(LocalizerMod.DisplayName, LocalizerMod.LogFile))
                     Start();
             }
-            catch (Exception e) { RenriMex.NativeKit.HarmonyHome.Report("Languages Mod", "ashlanguagesmod.log", "could not start: " + e); }
+            catch (Exception e) { RenriMex.NativeKit.HarmonyHome.Report(LocalizerMod.DisplayName, LocalizerMod.LogFile, "could not start: " + e); }
         }
 
         /// <summary>
